@@ -43,6 +43,16 @@ internal static class Api
 		return Read<T>(body);
 	}
 
+	// For a program on this computer: no answer and a refusal both mean it isn't there to read.
+	public static async Task<string?> GetAsync(ITransport transport, HttpRequestMessage request, CancellationToken stop)
+	{
+		using (request)
+		{
+			try { return await transport.SendAsync(request, stop) is (HttpStatusCode.OK, var body) ? body : null; }
+			catch (Exception error) when (error is HttpRequestException or TaskCanceledException) { return null; }
+		}
+	}
+
 	private static T? Read<T>(string body)
 	{
 		if (string.IsNullOrWhiteSpace(body)) return default;

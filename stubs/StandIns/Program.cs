@@ -3,8 +3,10 @@
 switch (args.FirstOrDefault())
 {
 	case "server": await ServerStandIn.RunAsync(args[1..]); break;
+	case "vdj": await VdjStandIn.RunAsync(args[1..]); break;
+	case "wnp": await WnpStandIn.RunAsync(args[1..]); break;
 	default:
-		Console.Error.WriteLine("usage: StandIns server [--urls http://127.0.0.1:PORT]");
+		Console.Error.WriteLine("usage: StandIns server --urls URL | vdj --port P --password W --decks FILE | wnp --decks FILE");
 		return 2;
 }
 return 0;
