@@ -5,8 +5,9 @@ switch (args.FirstOrDefault())
 	case "server": await ServerStandIn.RunAsync(args[1..]); break;
 	case "vdj": await VdjStandIn.RunAsync(args[1..]); break;
 	case "wnp": await WnpStandIn.RunAsync(args[1..]); break;
+	case "denon": await DenonStandIn.RunAsync(args[1..]); break;
 	default:
-		Console.Error.WriteLine("usage: StandIns server --urls URL | vdj --port P --password W --decks FILE | wnp --decks FILE");
+		Console.Error.WriteLine("usage: StandIns server --urls URL | vdj --port P --password W --decks FILE | wnp --decks FILE | denon --decks FILE --announce-port P");
 		return 2;
 }
 return 0;
