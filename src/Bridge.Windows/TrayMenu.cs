@@ -17,11 +17,11 @@ public partial class App
 	{
 		var menu = new ContextMenu();
 		menu.Items.Add(Item("Open", ShowWindow));
-		menu.Items.Add(Item("Pair with a Code…", () => window!.ShowSettings(0, pair: true)));
-		menu.Items.Add(Item("Settings…", () => window!.ShowSettings(0, pair: false)));
+		menu.Items.Add(Item("Pair with a Code…", () => window!.ShowSettings(0, askForCode: true)));
+		menu.Items.Add(Item("Settings…", () => window!.ShowSettings(0, askForCode: false)));
 		menu.Items.Add(new Separator());
 		menu.Items.Add(Item("Quit Playlist Tools Bridge", Quit));
-		return new TrayIcon("Playlist Tools Bridge", menu, onDefault: ShowWindow);
+		return new TrayIcon("Playlist Tools Bridge", menu, open: ShowWindow);
 	}
 
 	public void ShowWindow()

@@ -61,7 +61,7 @@ public partial class SettingsWindow : Window
         StatusDot.Fill = (System.Windows.Media.Brush)FindResource(Sources.Tone(status) switch
         {
             Tone.Good => "SystemFillColorSuccessBrush",
-            Tone.Warning => "SystemFillColorCautionBrush",
+            Tone.Caution => "SystemFillColorCautionBrush",
             _ => "TextFillColorTertiaryBrush",
         });
         StatusText.Text = Sources.ShortStatus(settings.Source, status, settings.IsComplete);

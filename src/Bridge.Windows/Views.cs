@@ -8,4 +8,4 @@ public sealed record DeckView(string Number, string Title, string Details, strin
 	public double NumberWidth => Number.Length > 0 ? 22 : 0;
 }
 
-public sealed record SentView(string Title, string Details, string Badge, Brush BadgeBrush);
+public sealed record SentView(string Title, string When, string Label, Brush LabelBrush);
