@@ -29,13 +29,13 @@ public sealed class BridgeLoop(
 		finally { starts.Release(); }
 	}
 
-	private async Task RunAsync(BridgeEngine running, CancellationToken token)
+	private async Task RunAsync(BridgeEngine current, CancellationToken token)
 	{
 		await Task.Yield();
 		while (!token.IsCancellationRequested)
 		{
 			// One step going wrong is said and the next one tries again.
-			try { await Locked(() => StepAsync(running, token)); }
+			try { await Locked(() => StepAsync(current, token)); }
 			catch (Exception failure) when (!token.IsCancellationRequested) { error(failure); }
 			catch (Exception) { return; }
 			try { await delay(Every, token); }
@@ -43,8 +43,8 @@ public sealed class BridgeLoop(
 		}
 	}
 
-	private async Task StepAsync(BridgeEngine running, CancellationToken token) =>
-		show(await running.StepAsync(now(), token));
+	private async Task StepAsync(BridgeEngine current, CancellationToken token) =>
+		show(await current.StepAsync(now(), token));
 
 	public Task SetSharingAsync(bool on) => Command(e => { e.SetSharing(on); return Task.CompletedTask; });
 	public Task HideCurrentAsync() => Command(e => e.HideCurrentAsync());
@@ -54,9 +54,9 @@ public sealed class BridgeLoop(
 	// Done between steps, and shown at once rather than at the next step.
 	private Task Command(Func<BridgeEngine, Task> command) => Locked(async () =>
 	{
-		if (engine is not { } running) return;
-		await command(running);
-		await StepAsync(running, stop.Token);
+		if (engine is not { } current) return;
+		await command(current);
+		await StepAsync(current, stop.Token);
 	});
 
 	private async Task Locked(Func<Task> work)

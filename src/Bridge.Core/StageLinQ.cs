@@ -62,6 +62,7 @@ public sealed class StageLinQLink(int discoveryPort = 51337) : IAsyncDisposable
 			{
 				using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, discoveryPort));
 				var (name, player) = await DiscoverAsync(udp);
+				// Announcements heard while following would be stale by the time they were read.
 				udp.Dispose();
 				await FollowAsync(name, player);
 			}
