@@ -115,6 +115,16 @@ public class LoopTests : IDisposable
 	}
 
 	[Fact]
+	public async Task A_key_the_server_no_longer_knows_stays_said()
+	{
+		var engine = new BridgeEngine(decks, new ServerClient(new Uri(settings.Server), "k", Source.Mixxx,
+			new FakeTransport((_, _) => (HttpStatusCode.Unauthorized, "")), "x/1", default), new PlayQueue(Path.Combine(folder, "q.json")),
+			new PlayDetector(TimeSpan.FromHours(1)), true);
+		await Step(engine);
+		Assert.Equal("This bridge isn’t paired any more", (await Step(engine, 1)).GigTitle);
+	}
+
+	[Fact]
 	public async Task Commands_reach_the_server_and_show_in_the_status()
 	{
 		await using var engine = Build(settings, default);
