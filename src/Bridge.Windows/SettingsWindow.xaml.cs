@@ -68,7 +68,7 @@ public partial class SettingsWindow : Window
 
         Advanced.IsChecked = settings.Advanced;
         Server.IsEnabled = settings.Advanced;
-        if (!Server.IsKeyboardFocused) Server.Text = settings.ServerUrl == "https://service.example" ? "" : settings.ServerUrl;
+        if (!Server.IsKeyboardFocused) Server.Text = settings.ServerUrl == BridgeSettings.DefaultServer ? "" : settings.ServerUrl;
         if (!KeyBox.IsKeyboardFocused && KeyBox.Password != settings.Key) KeyBox.Password = settings.Key;
         rendering = false;
     }
@@ -116,7 +116,7 @@ public partial class SettingsWindow : Window
     private async void Server_Commit(object sender, RoutedEventArgs e)
     {
         var server = Server.Text.Trim();
-        await Update(s => s with { ServerUrl = server.Length == 0 ? "https://service.example" : server });
+        await Update(s => s with { ServerUrl = server.Length == 0 ? BridgeSettings.DefaultServer : server });
     }
 
     private async void Key_Commit(object sender, RoutedEventArgs e)
