@@ -103,12 +103,12 @@ internal sealed class BridgeModel : INotifyPropertyChanged
 		// Saying nothing changed writes nothing and wakes no loop.
 		var next = SettingsRules.Changed(Settings, change(Settings));
 		if (next == Settings) return;
-		var startName = next.StartWithWindows != Settings.StartWithWindows;
+		var startChanged = next.StartWithWindows != Settings.StartWithWindows;
 		Settings = next;
 		Changed(nameof(Settings));
 		if (loop is null) return;
 		Save();
-		if (startName) await SetStartWithWindows(next.StartWithWindows);
+		if (startChanged) await SetStartWithWindows(next.StartWithWindows);
 		await loop.StartAsync(Settings);
 		if (!Settings.IsComplete) Show(new() { Sharing = Settings.Sharing });
 	}
