@@ -20,8 +20,7 @@ internal sealed class BridgeModel : INotifyPropertyChanged
 	private bool settingsNotKeptSaid;
 
 	private static readonly string Agent = BridgeAgent.UserAgent(typeof(BridgeModel).Assembly
-		.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
-		.OfType<AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion);
+		.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion);
 
 	public event PropertyChangedEventHandler? PropertyChanged;
 

@@ -17,8 +17,8 @@ namespace Bridge.Windows
                 return;
             }
             using var key = Registry.CurrentUser.CreateSubKey(RunKey);
-            if (on) key!.SetValue(Name, $"\"{Places.Program}\" --background");
-            else key!.DeleteValue(Name, throwOnMissingValue: false);
+            if (on) key.SetValue(Name, $"\"{Places.Program}\" --background");
+            else key.DeleteValue(Name, throwOnMissingValue: false);
         }
     }
 }
