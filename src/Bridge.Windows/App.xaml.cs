@@ -18,7 +18,7 @@ public partial class App : Application
 		base.OnStartup(e);
 		DispatcherUnhandledException += OnError;
 		var link = e.Args.FirstOrDefault(a => a.StartsWith(
-			"playlisttools-bridge:", StringComparison.OrdinalIgnoreCase));
+			LinkScheme.Scheme + ":", StringComparison.OrdinalIgnoreCase));
 
 		// Work out whether another copy is already running before doing anything
 		// else, including registering the link-type below.
