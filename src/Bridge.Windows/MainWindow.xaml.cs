@@ -117,14 +117,14 @@ public partial class MainWindow : Window
     {
         using var data = new QRCodeGenerator().CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
         var figure = new StreamGeometry();
-        using (var cm = figure.Open())
+        using (var context = figure.Open())
         {
             for (var row = 0; row < data.ModuleMatrix.Count; row++)
                 for (var col = 0; col < data.ModuleMatrix[row].Count; col++)
                     if (data.ModuleMatrix[row][col])
                     {
-                        cm.BeginFigure(new Point(col, row), true, true);
-                        cm.PolyLineTo([new Point(col + 1, row), new Point(col + 1, row + 1), new Point(col, row + 1)], false, false);
+                        context.BeginFigure(new Point(col, row), true, true);
+                        context.PolyLineTo([new Point(col + 1, row), new Point(col + 1, row + 1), new Point(col, row + 1)], false, false);
                     }
         }
         figure.Freeze();
